@@ -16,4 +16,32 @@ internal sealed class Messages {
     [global::System.Diagnostics.CodeAnalysis.SuppressMessageAttribute("Microsoft.Performance", "CA1811:AvoidUncalledPrivateCode")]
     internal Messages() {
     }
+    
+    /// <summary>
+    ///   Returns the cached ResourceManager instance used by this class.
+    /// </summary>
+    [global::System.ComponentModel.EditorBrowsableAttribute(global::System.ComponentModel.EditorBrowsableState.Advanced)]
+    internal static global::System.Resources.ResourceManager ResourceManager {
+        get {
+            if (object.ReferenceEquals(resourceMan, null)) {
+                global::System.Resources.ResourceManager temp = new global::System.Resources.ResourceManager("Messages", typeof(Messages).Assembly);
+                resourceMan = temp;
+            }
+            return resourceMan;
+        }
+    }
+    
+    /// <summary>
+    ///   Looks up a localized string similar to Cannot connect to the server..
+    /// </summary>
+    internal static string CannotConnectServer() {
+        return ResourceManager.GetString("CannotConnectServer", resourceCulture);
+    }
+    
+    /// <summary>
+    ///   Looks up a localized string similar to The target file already exists on the server..
+    /// </summary>
+    internal static string TargetFileExistError() {
+        return ResourceManager.GetString("TargetFileExistError", resourceCulture);
+    }
 }

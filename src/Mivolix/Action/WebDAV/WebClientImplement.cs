@@ -45,7 +45,7 @@ internal sealed partial class HttpWebClient : Mivolix.Action.WebDAV.IWebClient, 
     {
         try
         {
-            var request = CreateWebRequest(targetUri, credential, fileName, "HEAD");
+            var request = Mivolix.Action.WebDAV.WebDavActionImpl.CreateWebRequest(targetUri, credential, fileName, "HEAD");
             request.KeepAlive = true;
             using (var response = request.GetResponse())
             {

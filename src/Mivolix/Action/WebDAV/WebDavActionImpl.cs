@@ -150,7 +150,7 @@ namespace Mivolix.Action.WebDAV
             }
         }
 
-        private static HttpWebRequest CreateWebRequest(Uri baseUri, ICredentials credential, System.String fileName, System.String method)
+        internal static HttpWebRequest CreateWebRequest(Uri baseUri, ICredentials credential, System.String fileName, System.String method)
         {
             Uri uri = new Uri(CombineUri(baseUri), Path.GetFileName(fileName));
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
