@@ -102,7 +102,7 @@ namespace Mivolix.Action.Tests
             ScannedFile[] files =
             {
                 AddFile(action, "a.pdf"),
-                AddFile(action, "b.pdf", _prefix + "new"),
+                AddFile(action, "b.pdf", Path.Combine(_prefix + "new", "inner")),
                 AddFile(action, "c.pdf"),
             };
 

@@ -239,8 +239,12 @@ namespace Mivolix.Action.WebDAV
         /// <param name="WebDAVFileDirectory"></param>
         private void CheckCreateCollection(Uri baseUri, ICredentials credential, System.String WebDAVFileDirectory)
         {
-            // WebDAVFileDirectory is resolved against the slash-terminated base, so a path such as
-            // "sub/inner/" is sent as one MKCOL for that whole path.
+            // WebDAVFileDirectory is resolved against the slash-terminated base. A server refuses an
+            // MKCOL whose parent is missing, so for a path such as "sub/inner/" a missing "sub/" is
+            // created first, level by level, and then "sub/inner/".
+            int parentEnd = WebDAVFileDirectory.LastIndexOf('/', WebDAVFileDirectory.Length - 2) + 1;
+            if (parentEnd > 1 && !PathExists(credential, new Uri(CombineUri(baseUri), WebDAVFileDirectory.Substring(0, parentEnd))))
+                CheckCreateCollection(baseUri, credential, WebDAVFileDirectory.Substring(0, parentEnd));
             Uri uri = new Uri(CombineUri(baseUri), WebDAVFileDirectory);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = "MKCOL";
@@ -646,9 +650,10 @@ namespace Mivolix.Action.WebDAV
         private static void DoesPathExist(Uri targetUri, ICredentials credential)
         {
             var webRequest = CreateWebRequest(targetUri, credential, string.Empty, "PROPFIND");
+            // Headers must be set before the request stream is obtained.
+            webRequest.Headers.Add("Depth", "0");
             using (Stream stream = webRequest.GetRequestStream())
             {
-                webRequest.Headers.Add("Depth", "0");
                 // The request body asks only for the resourcetype property.
                 string requestString =
                     @"<?xml version=""1.0"" encoding=""utf-8""?>
