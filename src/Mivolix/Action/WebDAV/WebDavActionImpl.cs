@@ -251,8 +251,6 @@ namespace Mivolix.Action.WebDAV
             request.KeepAlive = true;
             if (credential != null)
                 request.Credentials = credential;
-            request.KeepAlive = true;
-            request.Method = "MKCOL";
             // GetResponse raises a WebException for an error status or a connection failure. It is
             // not caught here, so CreateDirectoryForFile handles it.
             using (request.GetResponse())
