@@ -169,14 +169,14 @@ namespace Mivolix.Action.WebDAV
         /// A method to upload the content of a file to the web DAV server.
         /// </summary>
         /// <param name="fileName"></param>
-        private void UploadFile(IWebClient webForExecute, Uri baseUri, System.String fileName)
+        private void UploadFile(IWebClient webClient, Uri baseUri, System.String fileName)
         {
             try
             {
                 // Uses the same URI rule as CreateWebRequest: only the file's name is appended to
                 // the slash-terminated folder URI.
                 Uri uri = new Uri(CombineUri(baseUri), Path.GetFileName(fileName));
-                webForExecute.UploadFile(uri, "PUT", fileName);
+                webClient.UploadFile(uri, "PUT", fileName);
             }
             catch (WebException ex)
             {
@@ -377,8 +377,8 @@ namespace Mivolix.Action.WebDAV
                     {
                         // Integer percentage of files done: with 3 files the events report 33, 66
                         // and 100.
-                        int _count = (((i + 1) * 100) / _fileInfoList.Count);
-                        ProgressChanged(this, new ProgressChangedEventArgs(_count, Path.GetFileName(fileInfo.FileName)));
+                        int percentage = (((i + 1) * 100) / _fileInfoList.Count);
+                        ProgressChanged(this, new ProgressChangedEventArgs(percentage, Path.GetFileName(fileInfo.FileName)));
                     }
                     i++;
                     // Cancel task if the _canceled flag is set to true.
@@ -408,13 +408,13 @@ namespace Mivolix.Action.WebDAV
                 credential.Password = Password;
                 if (((UserName.IndexOf(@"\", System.StringComparison.OrdinalIgnoreCase) >= 1)))
                 {
-                    int _domainIndexInInput = UserName.IndexOf(@"\", System.StringComparison.OrdinalIgnoreCase);
-                    string _domain = UserName.Substring(0, _domainIndexInInput);
+                    int domainIndex = UserName.IndexOf(@"\", System.StringComparison.OrdinalIgnoreCase);
+                    string domain = UserName.Substring(0, domainIndex);
                     // Only the first backslash splits, so "a\b\c" gives Domain "a" and UserName
                     // "b\c".
-                    string _inputUserName = UserName.Substring((_domainIndexInInput + 1), (UserName.Length - _domainIndexInInput - 1));
-                    credential.Domain = _domain;
-                    credential.UserName = _inputUserName;
+                    string inputUserName = UserName.Substring((domainIndex + 1), (UserName.Length - domainIndex - 1));
+                    credential.Domain = domain;
+                    credential.UserName = inputUserName;
                 }
             }
             return credential;
@@ -458,11 +458,11 @@ namespace Mivolix.Action.WebDAV
         {
             // XmlSerializer writes the root element named by XmlRoot and calls WriteXml for its
             // contents; ActionFactory.Create reads the same file back through ReadXml.
-            XmlSerializer serializeSerializer = new XmlSerializer(typeof(WebDavActionImpl));
+            XmlSerializer serializer = new XmlSerializer(typeof(WebDavActionImpl));
             // StreamWriter replaces any existing file at fileName.
             using (var sw = new StreamWriter(fileName))
             {
-                serializeSerializer.Serialize(sw, this);
+                serializer.Serialize(sw, this);
             }
         }
 
