@@ -352,17 +352,13 @@ namespace Mivolix.Action.WebDAV
                 {
                     throw new ActionException(Messages.CannotConnectServer());
                 }
-                // i counts alongside the foreach, so item and fileInfo are the same entry and the
-                // progress percentage can be computed from i.
+                // i counts the files done, so the progress percentage can be computed from it.
                 int i = 0;
-                Uri newUri = _targetUri;
                 foreach (IFileInfo fileInfo in _fileInfoList)
                 {
-                    // newUri is reset for each file so that one file's subfolder does not carry
-                    // over to the next.
-                    newUri = _targetUri;
-                    var item = _fileInfoList[i];
-                    newUri = CreateDirectoryForFile(credential, newUri, item);
+                    // newUri starts from the base folder for each file so that one file's
+                    // subfolder does not carry over to the next.
+                    Uri newUri = CreateDirectoryForFile(credential, _targetUri, fileInfo);
                     // With overwriting off, the first file that already exists throws and ends the
                     // run; files uploaded before it stay on the server.
                     if (!_overwriteFile)
@@ -552,7 +548,7 @@ namespace Mivolix.Action.WebDAV
             {
                 // Only the exact text "true" gives true; "True", "1" or an empty element all give
                 // false.
-                OverwriteFile = reader.ReadString() == "true" ? true : false;
+                OverwriteFile = reader.ReadString() == "true";
             });
             rule.Add("Password", () =>
             {
