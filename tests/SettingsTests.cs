@@ -1,5 +1,5 @@
 /*
- * Jobs 1 and 2: WebDavActionImpl.Save writes the settings file and ActionFactory.Create reads it
+ * WebDavActionImpl.Save writes the settings file and ActionFactory.Create reads it
  * back through ReadXml.
  */
 using System;

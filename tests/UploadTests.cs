@@ -1,6 +1,6 @@
 /*
- * Jobs 3 to 5 against the WebDAV server that scripts/webdav-server.sh starts: TestConnection,
- * DoAction and Cancel. The server's URL, served folder and users come from the WEBDAV_* variables
+ * TestConnection, DoAction and Cancel against the WebDAV server that scripts/webdav-server.sh
+ * starts. The server's URL, served folder and users come from the WEBDAV_* variables
  * that the script's "run" sets; without them every test here fails.
  */
 using System;
