@@ -242,9 +242,9 @@ namespace Mivolix.Action.WebDAV
             // WebDAVFileDirectory is resolved against the slash-terminated base. A server refuses an
             // MKCOL whose parent is missing, so for a path such as "sub/inner/" a missing "sub/" is
             // created first, level by level, and then "sub/inner/".
-            int parentEnd = WebDAVFileDirectory.LastIndexOf('/', WebDAVFileDirectory.Length - 2) + 1;
-            if (parentEnd > 1 && !PathExists(credential, new Uri(CombineUri(baseUri), WebDAVFileDirectory.Substring(0, parentEnd))))
-                CheckCreateCollection(baseUri, credential, WebDAVFileDirectory.Substring(0, parentEnd));
+            string parent = WebDAVFileDirectory.Substring(0, WebDAVFileDirectory.LastIndexOf('/', WebDAVFileDirectory.Length - 2) + 1);
+            if (parent.Length > 1 && !PathExists(credential, new Uri(CombineUri(baseUri), parent)))
+                CheckCreateCollection(baseUri, credential, parent);
             Uri uri = new Uri(CombineUri(baseUri), WebDAVFileDirectory);
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(uri);
             request.Method = "MKCOL";
